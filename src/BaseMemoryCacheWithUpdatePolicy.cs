@@ -266,26 +266,22 @@ public abstract class BaseMemoryCacheWithUpdatePolicy<TObject, TIdentity>
   /// <summary>
   /// <inheritdoc cref="IMemoryCacheSlim{TObject,TIdentity}.InfrastructureMonitor" />
   /// </summary>
-  [MethodImpl(MethodImplOptions.AggressiveInlining)]
-  public IInfrastructureMonitorMemoryCacheWithUpdatePolicy InfrastructureMonitor => m_memoryCacheInfrastructureMonitor;
+  public IInfrastructureMonitorMemoryCacheWithUpdatePolicy InfrastructureMonitor { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => m_memoryCacheInfrastructureMonitor; }
 
   /// <summary>
   /// Мониторинг инфраструктуры.
   /// </summary>
-  [MethodImpl(MethodImplOptions.AggressiveInlining)]
-  IInfrastructureMonitorMemoryCache IMemoryCacheSlim<TObject, TIdentity>.InfrastructureMonitor => m_memoryCacheInfrastructureMonitor;
+  IInfrastructureMonitorMemoryCache IMemoryCacheSlim<TObject, TIdentity>.InfrastructureMonitor { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => m_memoryCacheInfrastructureMonitor; }
 
   /// <summary>
   /// <inheritdoc cref="IMemoryCacheSlim{TObject,TIdentity}.Count" />
   /// </summary>
-  [MethodImpl(MethodImplOptions.AggressiveInlining)]
-  public long Count => m_memoryCache?.Count ?? 0;
+  public long Count { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => m_memoryCache?.Count ?? 0; }
 
   /// <summary>
   /// <inheritdoc cref="IMemoryCacheSlim{TObject,TIdentity}.Enabled" />
   /// </summary>
-  [MethodImpl(MethodImplOptions.AggressiveInlining)]
-  public bool Enabled => m_memoryCache is not null;
+  public bool Enabled { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => m_memoryCache is not null; }
 
   #endregion
 

@@ -1201,16 +1201,13 @@ public abstract class BaseMemoryCacheWithUpdatePolicy<TObject, TIdentity>
       if (okLockAduit)
       {
         // A suspect mark here means the identity was removed or expired recently, so any stored
-        // bytes may be stale; both the stored bytes and the mark are dropped so that the new
-        // instance is compared with nothing and gets stored.
+        // bytes may be stale; the stored bytes are dropped so that the new instance is compared
+        // with nothing and gets stored. The mark stays: TryGet and Exists keep reporting a miss
+        // until it expires, and its expiry drops the bytes stored here.
         if (m_memoryCacheSuspectIdentities.TryGetValue(identity, out _))
         {
           // У подозрительных идентификаторов может быть другой срок жизни, нежели у основного кэша, так что получим здесь несоответствие инстанций - удаляем основной кэш
           m_memoryCache.Remove(identity);
-          // Clearing the mark makes the identity findable again as soon as the new instance is
-          // stored below; if this were skipped, TryGet and Exists would keep reporting a miss
-          // until the mark expires.
-          DoRemoveSuspectIdentity(identity);
         }
 
         // The stored value is always a byte array written by DoAddToMemoryCache, which makes the
@@ -1333,8 +1330,8 @@ public abstract class BaseMemoryCacheWithUpdatePolicy<TObject, TIdentity>
         // Замена элемента в кэше - всё нормально.
         return;
       }
-      // A mark removed explicitly comes from DoAdd clearing it before storing a fresh instance,
-      // and that instance must survive.
+      // A mark removed explicitly comes only from DoRemoveSuspectIdentity, and whatever is stored
+      // under the identity is left as it is.
       case EvictionReason.Removed:
       {
         // Вызывается при принудительном удалении элемента из кэша

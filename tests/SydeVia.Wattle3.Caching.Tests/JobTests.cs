@@ -68,8 +68,9 @@ public class JobTests
         Assert.True(cache.TryGet(1, out var found));
         Assert.Same(Anna, found);
 
+        var boris = new Item(1, "Boris");
         cache.Select = (_, _) => MemoryCacheSelectObjectResult.Existing;
-        cache.Add(new Item(1, "Boris"));
+        cache.Add(boris);
         Assert.True(cache.TryGet(1, out found));
         Assert.Same(Anna, found);
         Assert.Equal(1, cache.InfrastructureMonitor.GetSnapShot().CountNotAdded);
@@ -77,6 +78,12 @@ public class JobTests
         cache.Remove(1);
         Assert.False(cache.TryGet(1, out _));
         Assert.Equal(1, cache.InfrastructureMonitor.GetSnapShot().CountNotFoundAsSuspect);
+        // An add while the mark lives is not served, and the mark's expiry drops its bytes.
+        cache.Add(boris);
+        Assert.False(cache.TryGet(1, out _));
+        Assert.Equal(2, cache.InfrastructureMonitor.GetSnapShot().CountNotFoundAsSuspect);
+        clock.Advance(TimeSpan.FromSeconds(2));
+        Assert.True(Caches.WaitUntil(() => cache.Count == 0));
         cache.Add(Anna);
         Assert.True(cache.TryGet(1, out found));
         Assert.Same(Anna, found);

@@ -1190,15 +1190,15 @@ public abstract class BaseMemoryCacheWithUpdatePolicy<TObject, TIdentity>
     // clock even when the time service is substituted.
     var dateTimeBegin = DateTime.Now;
     var result = true;
-    var okLockAduit = false;
+    var lockEntered = false;
     // Writes for one identity are serialized through the lock pool, so the suspect check, the
     // lookup, DoSelectObject and the store all happen as one step per identity.
     using (var locker = m_locksPool.GetLock(identity))
     {
       // TryEnter does not wait, so a write that finds the identity already held by another writer
       // gives up and goes to the branch below instead of blocking.
-      okLockAduit = locker.TryEnter();
-      if (okLockAduit)
+      lockEntered = locker.TryEnter();
+      if (lockEntered)
       {
         // A suspect mark here means the identity was removed or expired recently, so any stored
         // bytes may be stale; the stored bytes are dropped so that the new instance is compared
@@ -1263,7 +1263,7 @@ public abstract class BaseMemoryCacheWithUpdatePolicy<TObject, TIdentity>
 
     // Timing is recorded only after the lock is released, so DoSelectObject and serialization
     // count toward it but the bookkeeping does not.
-    if (okLockAduit)
+    if (lockEntered)
     {
       var dateTimeEnd = DateTime.Now;
       if (result)

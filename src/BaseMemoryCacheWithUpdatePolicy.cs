@@ -231,19 +231,19 @@ public abstract class BaseMemoryCacheWithUpdatePolicy<TObject, TIdentity>
       m_foundBehavior = settings.FoundBehavior.Value;
 
       // Кэш подозрительных идентификаторов
-      MemoryCacheOptions m_memoryCacheOptionsSuspectIdentities = new MemoryCacheOptions();
+      MemoryCacheOptions memoryCacheOptionsSuspectIdentities = new MemoryCacheOptions();
       m_suspectIdentitiesExpirationTimeout = TimeSpan.FromSeconds(suspectIdentitiesExpirationTimeoutSeconds);
       // The suspect cache is scanned as often as its marks live, so an expired mark may linger up
       // to about one more timeout before its eviction callback runs.
-      m_memoryCacheOptionsSuspectIdentities.ExpirationScanFrequency = m_suspectIdentitiesExpirationTimeout;
+      memoryCacheOptionsSuspectIdentities.ExpirationScanFrequency = m_suspectIdentitiesExpirationTimeout;
       // The suspect cache gets the same item limit as the object cache, and compaction can drop
       // marks early.
-      m_memoryCacheOptionsSuspectIdentities.SizeLimit = settings.MaxItems?.Value;
-      m_memoryCacheOptionsSuspectIdentities.CompactionPercentage = (100d - settings.FillFactor.Value) / 100;
-      m_memoryCacheOptionsSuspectIdentities.Clock = new SystemClock(m_timeService);
+      memoryCacheOptionsSuspectIdentities.SizeLimit = settings.MaxItems?.Value;
+      memoryCacheOptionsSuspectIdentities.CompactionPercentage = (100d - settings.FillFactor.Value) / 100;
+      memoryCacheOptionsSuspectIdentities.Clock = new SystemClock(m_timeService);
       // The suspect cache always uses MemoryCacheActive, whatever ActiveExpired says, because its
       // eviction callback is what removes stored bytes.
-      m_memoryCacheSuspectIdentities = new MemoryCacheActive(m_memoryCacheOptionsSuspectIdentities, exceptionPolicy);
+      m_memoryCacheSuspectIdentities = new MemoryCacheActive(memoryCacheOptionsSuspectIdentities, exceptionPolicy);
     }
 
     // A missing statistics step is passed as TimeSpan.Zero.

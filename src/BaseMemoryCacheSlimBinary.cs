@@ -1067,7 +1067,7 @@ namespace SydeVia.Wattle3.Caching
             
             #endregion
             
-            #region Реализация интерфейса IMemoryCacheInfrastructureMonitor
+            #region Реализация интерфейса IInfrastructureMonitorMemoryCache
             /// <summary>
             /// Получение снимка состояния.
             /// </summary>
